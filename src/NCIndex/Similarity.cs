@@ -1,0 +1,13 @@
+using System;
+using System.Linq;
+
+namespace NCIndex
+{
+    public class Similarity : Lucene.Net.Search.DefaultSimilarity
+    {
+        public override float Tf(float freq)
+        {
+            return Math.Min(base.Tf(freq), 1);
+        }
+    }
+}
