@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace NCIndex
 {
-    public class Similarity : Lucene.Net.Search.DefaultSimilarity
+    public class Similarity : Lucene.Net.Search.Similarities.DefaultSimilarity
     {
         public override float Tf(float freq)
         {

@@ -56,14 +56,13 @@ namespace NCIndex
 
                     if (fieldname != "mls_id" && (fieldname.EndsWith("_id") || fieldname == "beds" || fieldname == "id" || fieldname == "baths" || fieldname == "price" || fieldname == "square_feet" || fieldname == "year_built"))
                     {
-                        var f = new NumericField(fieldname, Field.Store.YES, true);
                         float fval = 0;
                         if (!float.TryParse(fieldvalue, out fval))
                         {
                             fval = 0;
                             
                         }
-                        f.SetFloatValue(fval);
+                        var f = new SingleField(fieldname, fval, Field.Store.YES);
                         document.Add(f);
 
                     }
@@ -74,7 +73,7 @@ namespace NCIndex
                         {
                             updv = new DateTime(0);
                         }
-                        fieldvalue = DateTools.DateToString(updv, DateTools.Resolution.HOUR);
+                        fieldvalue = DateTools.DateToString(updv, DateResolution.HOUR);
                         document.Add(new Field(fieldname, fieldvalue, Field.Store.YES, Field.Index.ANALYZED_NO_NORMS));
                        
                         
@@ -142,7 +141,7 @@ namespace NCIndex
                         foreach (var dd in directofdirects)
                         {
                             var somedir = dd;
-                            var si = new System.IO.FileInfo(somedir);
+                            var si = new System.IO.DirectoryInfo(somedir);
                             var d = Lucene.Net.Store.FSDirectory.Open(si);
                             var name = somedir.Split('\\').Last();
 
@@ -334,19 +333,19 @@ COMMIT ;";
                                         Log("index does not exist:" + key + "<br/>");
                                         var spath = idir + "\\" + key;
                                         System.IO.Directory.CreateDirectory(spath);
-                                        var si = new System.IO.FileInfo(spath);
+                                        var si = new System.IO.DirectoryInfo(spath);
                                         var nd = Lucene.Net.Store.FSDirectory.Open(si);
 
                                         var writer = new Lucene.Net.Index.IndexWriter(Lucene.Net.Store.FSDirectory.Open(si),
-                                        new Lucene.Net.Analysis.Standard.StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_CURRENT), true, Lucene.Net.Index.IndexWriter.MaxFieldLength.UNLIMITED);
-                                        var reade = IndexReader.Open(Lucene.Net.Store.FSDirectory.Open(si), true);
+                                        new IndexWriterConfig(Lucene.Net.Util.LuceneVersion.LUCENE_48, new Lucene.Net.Analysis.Standard.StandardAnalyzer(Lucene.Net.Util.LuceneVersion.LUCENE_48)) { OpenMode = OpenMode.CREATE });
+                                        var reade = DirectoryReader.Open(writer, true);
 
 
 
 
-                                        writer.Flush();
-                                        writer.Optimize();
-                                        writer.Close();
+                                        writer.Commit();
+                                        writer.ForceMerge(1);
+                                        writer.Dispose();
                                         fdirectorys.Add(key, nd);
                                         Log("created index:" + key + "<br/>");
 

@@ -8,7 +8,7 @@ using System.Data;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
 using System.Collections;
@@ -31,8 +31,8 @@ namespace NCIndex {
         static object syncRoot = new Object();
 
         public static string INDEX_DIRlistings = @"C:\HostingSpaces\admin\dev.listings.example\wwwroot\console\index_active_full\";
-        static FileInfo INDEX_DIRagents = new FileInfo(@"c:\NC\search\AjaxIndex\agents");
-        static FileInfo INDEX_DIRoffices = new FileInfo(@"c:\NC\search\AjaxIndex\offices_1");
+        static DirectoryInfo INDEX_DIRagents = new DirectoryInfo(@"c:\NC\search\AjaxIndex\agents");
+        static DirectoryInfo INDEX_DIRoffices = new DirectoryInfo(@"c:\NC\search\AjaxIndex\offices_1");
 
         static Dictionary<string, string> PropertyTypes = new Dictionary<string, string>();
 
@@ -539,33 +539,33 @@ namespace NCIndex {
             IndexReader reader = null;
             switch (searchtype) {
                 case "office":
-                    reader = IndexReader.Open(FSDirectory.Open(INDEX_DIRoffices), true);
+                    reader = DirectoryReader.Open(FSDirectory.Open(INDEX_DIRoffices));
                     break;
                 case "agent":
-                    reader = IndexReader.Open(FSDirectory.Open(INDEX_DIRagents), true);
+                    reader = DirectoryReader.Open(FSDirectory.Open(INDEX_DIRagents));
                     break;
                 default:
                     if (state_id != "0") {
 
                         if (l != "1") {
-                            reader = IndexReader.Open(FSDirectory.Open(new FileInfo(INDEX_DIRlistings + state_abb + "_inactive")), true);
+                            reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + state_abb + "_inactive")));
                         } else {
-                            reader = IndexReader.Open(FSDirectory.Open(new FileInfo(INDEX_DIRlistings + state_abb + "_active")), true);
+                            reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + state_abb + "_active")));
                         }
 
                     } else {
-                        reader = IndexReader.Open(FSDirectory.Open(new FileInfo(INDEX_DIRlistings + "all_active")), true);
+                        reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + "all_active")));
                     }
                     break;
             }
             if (reader == null) {
                 return null;
             } else {
-                Searcher searcher = new IndexSearcher(reader);
-                searcher.SetSimilarity(new Similarity());
+                IndexSearcher searcher = new IndexSearcher(reader);
+                searcher.Similarity = new Similarity();
 
-                Analyzer analyzer = new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_CURRENT);
-                QueryParser queryParser = new QueryParser("content", analyzer);
+                Analyzer analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
+                QueryParser queryParser = new QueryParser(LuceneVersion.LUCENE_48, "content", analyzer);
 
                 BooleanQuery finalQuery = new BooleanQuery();
                 List<string> done = new List<string>();
@@ -586,22 +586,22 @@ namespace NCIndex {
                             thisval = thisval.Split(new char[] { '_' })[1];
                         }
                         debug += "<br/>regionid:" + thisval + " (must)";
-                        QueryParser parser = new QueryParser("regionids", analyzer);
+                        QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, "regionids", analyzer);
                         var q = parser.Parse(thisval);
 
-                        finalQuery.Add(q, BooleanClause.Occur.MUST);
+                        finalQuery.Add(q, Occur.MUST);
                         continue;
                     }
                     if (thiskey == "regiontext") {
                         String textfixformulti = thisval.Replace(",", " ");
                         thisval = "\"" + thisval.Replace(",", "") + "\"~999";
                         debug += "<br/>regiontext:" + thisval + " (must)";
-                        QueryParser parser = new QueryParser("regiontext", analyzer);
+                        QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, "regiontext", analyzer);
                         var ptq = parser.Parse(thisval);
-                        finalQuery.Add(ptq, BooleanClause.Occur.SHOULD);
+                        finalQuery.Add(ptq, Occur.SHOULD);
                         debug += "<br/>regiontext:" + thisval + " (must)";
                         var mptq = parser.Parse(textfixformulti);
-                        finalQuery.Add(mptq, BooleanClause.Occur.MUST);
+                        finalQuery.Add(mptq, Occur.MUST);
                         continue;
                     }
                     if (thiskey == "listing_type") {
@@ -611,17 +611,17 @@ namespace NCIndex {
                                 thisval = PropertyTypes[thisval];
                             }
                             debug += "<br/>listing_type:" + thisval + " (must)";
-                            QueryParser parser = new QueryParser("listing_type", analyzer);
+                            QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, "listing_type", analyzer);
                             var q = parser.Parse(thisval);
-                            finalQuery.Add(q, BooleanClause.Occur.MUST);
+                            finalQuery.Add(q, Occur.MUST);
                         }
                         continue;
                     }
                     if (thiskey == "id") {
                         debug += "<br/>id:" + thisval + " (must dedicated)";
-                        QueryParser parser = new QueryParser("id", analyzer);
+                        QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, "id", analyzer);
                         var q = parser.Parse("\"" + thisval + "\"");
-                        finalQuery.Add(q, BooleanClause.Occur.MUST);
+                        finalQuery.Add(q, Occur.MUST);
 
                         continue;
                     }
@@ -646,25 +646,25 @@ namespace NCIndex {
                                     t = (float)1E+13;
                                 }
                                 debug += "<br/>" + intaskey + ":{" + from + " TO " + to + "} (must range)";
-                                var q = Lucene.Net.Search.NumericRangeQuery.NewFloatRange(intaskey, f, t, true, true);
-                                finalQuery.Add(q, BooleanClause.Occur.MUST);
+                                var q = Lucene.Net.Search.NumericRangeQuery.NewSingleRange(intaskey, f, t, true, true);
+                                finalQuery.Add(q, Occur.MUST);
                             }
                         }
                         continue;
                     }
                     if (searchtype == "property" || key != "active") {
                         if (key != "active") {
-                            QueryParser parser = new QueryParser(key, analyzer);
+                            QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, key, analyzer);
                             var q = parser.Parse("\"" + thisval + "\"");
-                            finalQuery.Add(q, BooleanClause.Occur.MUST);
+                            finalQuery.Add(q, Occur.MUST);
                             debug += "<br/>" + key + ":\"" + thisval + "\" (must)";
                         }
                     }
                 }
                 if (plainquery.Trim() != "") {
                     var pq = queryParser.Parse(plainquery);
-                    finalQuery.Add(pq, BooleanClause.Occur.SHOULD);
-                    finalQuery.SetMinimumNumberShouldMatch(1);
+                    finalQuery.Add(pq, Occur.SHOULD);
+                    finalQuery.MinimumNumberShouldMatch = 1;
                     debug += "<br/>text search:\"" + plainquery + "\" (shoud 1)";
                 }
                 DataSet datset = new DataSet();
@@ -675,18 +675,18 @@ namespace NCIndex {
                 if (np > 10000 || np < 0) {
                     np = 10000;
                 }
-                Lucene.Net.Search.TopDocsCollector topscorecol;
+                Lucene.Net.Search.ITopDocsCollector topscorecol;
                 if (string.IsNullOrEmpty(sortby) || sortby == "relevancy") {
-                    topscorecol = TopScoreDocCollector.create(np, true);
+                    topscorecol = TopScoreDocCollector.Create(np, true);
                 } else {
-                    topscorecol = TopScoreDocCollector.create(np, false);
-                    Lucene.Net.Search.Sort lucenesort = new Sort(new Lucene.Net.Search.SortField(sortby.ToLower(), Lucene.Net.Search.SortField.FLOAT, sortorder.ToLower().Trim().EndsWith("desc")));
-                    topscorecol = TopFieldCollector.create(lucenesort, 1000, false, false, false, false);
+                    topscorecol = TopScoreDocCollector.Create(np, false);
+                    Lucene.Net.Search.Sort lucenesort = new Sort(new Lucene.Net.Search.SortField(sortby.ToLower(), Lucene.Net.Search.SortFieldType.SINGLE, sortorder.ToLower().Trim().EndsWith("desc")));
+                    topscorecol = TopFieldCollector.Create(lucenesort, 1000, false, false, false, false);
                 }
                 searcher.Search(finalQuery, topscorecol);
 
-                ScoreDoc[] docs = topscorecol.TopDocs().scoreDocs;
-                var cntr = topscorecol.GetTotalHits();
+                ScoreDoc[] docs = topscorecol.GetTopDocs().ScoreDocs;
+                var cntr = topscorecol.TotalHits;
                 int from2 = (page - 1) * perpage;
                 if (!(from2 < docs.Length)) {
                     from2 = Math.Max(docs.Length - perpage, 0);
@@ -712,28 +712,28 @@ namespace NCIndex {
                     DataRow row = dtres.NewRow();
 
                     dtres.Rows.Add(row);
-                    int docId = docs[i].doc;
+                    int docId = docs[i].Doc;
 
                     Document doc = searcher.Doc(docId);
-                    IList lstFields = doc.GetFields();
+                    IList<IIndexableField> lstFields = doc.Fields;
                     row["index"] = i;
-                    row["relevancy"] = docs[i].score;
+                    row["relevancy"] = docs[i].Score;
                     StringBuilder sbfields = new StringBuilder();
-                    for (int j = 0; j < doc.GetFields().Count; j++) {
-                        Field f = (Field)lstFields[j];
+                    for (int j = 0; j < doc.Fields.Count; j++) {
+                        IIndexableField f = lstFields[j];
 
                         if (i < to2) {
                             sbfields.Append("\"");
-                            sbfields.Append(f.Name());
+                            sbfields.Append(f.Name);
                             sbfields.Append("\":\"");
-                            if (f.Name() == "price") {
+                            if (f.Name == "price") {
                                 double pt;
                                 pt = 0;
-                                double.TryParse(f.StringValue(), out pt);
+                                double.TryParse(f.GetStringValue(), out pt);
                                 sbfields.Append(pt);
                             }
                             else {
-                                sbfields.Append(f.StringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;").Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>"));
+                                sbfields.Append(f.GetStringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;").Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>"));
                             }
                             sbfields.Append("\"");
                             if (j != lstFields.Count - 1) {

@@ -1,0 +1,12 @@
+using System.Data;
+using System.ServiceModel;
+
+namespace NCKO
+{
+    [ServiceContract]
+    public interface INCIndex
+    {
+        [OperationContract]
+        DataSet GetServiceData(DataSet param);
+    }
+}
