@@ -119,10 +119,10 @@ namespace NCIndex
 
             StringBuilder syncset = new StringBuilder();
 
-            if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt"))
+            if (System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncstate.txt")))
             {
                 
-                var state = System.IO.File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt");
+                var state = System.IO.File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncstate.txt"));
                 var states = state.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 since = DateTime.Parse(states[0]);
                 active_listings = states[1];
@@ -143,7 +143,7 @@ namespace NCIndex
                             var somedir = dd;
                             var si = new System.IO.DirectoryInfo(somedir);
                             var d = Lucene.Net.Store.FSDirectory.Open(si);
-                            var name = somedir.Split('\\').Last();
+                            var name = System.IO.Path.GetFileName(somedir);
 
                             fdirectorys.Add(name, d);
 
@@ -158,7 +158,7 @@ namespace NCIndex
                         {
                             DateTime start = DateTime.Now;
 
-                            string connStr = @"server=203.0.113.10;uid=YOUR_DB_USER;password=YOUR_DB_PASSWORD;database=newhubs;Pooling=false;Allow Zero Datetime=true";
+                            string connStr = System.Configuration.ConfigurationManager.AppSettings["NCMySqlConnection"];
                             MySql.Data.MySqlClient.MySqlConnection conn = null;
 
                             conn = new MySql.Data.MySqlClient.MySqlConnection(connStr);
@@ -331,7 +331,7 @@ COMMIT ;";
                                     if (!fdirectorys.ContainsKey(key))
                                     {
                                         Log("index does not exist:" + key + "<br/>");
-                                        var spath = idir + "\\" + key;
+                                        var spath = System.IO.Path.Combine(idir, key);
                                         System.IO.Directory.CreateDirectory(spath);
                                         var si = new System.IO.DirectoryInfo(spath);
                                         var nd = Lucene.Net.Store.FSDirectory.Open(si);
@@ -355,7 +355,7 @@ COMMIT ;";
                                         Log("index exists:" + key + "<br/>");
                                         string oldhash = "";
 
-                                        var search_dir = new SimpleLucene.Impl.DirectoryIndexSearcher(new System.IO.DirectoryInfo(idir + "/" + key), true);
+                                        var search_dir = new SimpleLucene.Impl.DirectoryIndexSearcher(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, key)), true);
 
                                         using (var test_searcher = new SimpleLucene.Impl.SearchService(search_dir))
                                         {
@@ -392,7 +392,7 @@ COMMIT ;";
 
                                                 var item = new SimpleLucene.IndexManagement.EntityUpdateTask<Dictionary<string, string>>(
                                                     listing, new IndexDefinition(),
-                                                    new SimpleLucene.Impl.FileSystemIndexLocation(new System.IO.DirectoryInfo(idir + "/" + key)));
+                                                    new SimpleLucene.Impl.FileSystemIndexLocation(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, key))));
 
 
                                                 ProcessEntity_Queue_Add(item);
@@ -409,7 +409,7 @@ COMMIT ;";
                                     {
                                         Log("oposit index exists:" + key + "<br/>");
 
-                                        var search_dir = new SimpleLucene.Impl.DirectoryIndexSearcher(new System.IO.DirectoryInfo(idir + "/" + opok), true);
+                                        var search_dir = new SimpleLucene.Impl.DirectoryIndexSearcher(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, opok)), true);
 
                                         using (var test_searcher = new SimpleLucene.Impl.SearchService(search_dir))
                                         {
@@ -427,7 +427,7 @@ COMMIT ;";
                                         {
                                             Log("listing exists in the oposit status:" + listingid + "<br/>");
                                             var item = new SimpleLucene.IndexManagement.EntityDeleteTask<Dictionary<string, string>>(
-                                                   new SimpleLucene.Impl.FileSystemIndexLocation(new System.IO.DirectoryInfo(idir + "/" + opok))
+                                                   new SimpleLucene.Impl.FileSystemIndexLocation(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, opok)))
                                                    ,"id", listingid);
 
                                             ProcessEntity_Queue_Add(item);
@@ -439,12 +439,12 @@ COMMIT ;";
                                     }
                                     if (!notexisting && !notoposit)
                                     {
-                                        if (!lnew.ContainsKey(idir + "/" + key))
+                                        if (!lnew.ContainsKey(System.IO.Path.Combine(idir, key)))
                                         {
-                                            lnew.Add(idir + "/" + key, new List<Dictionary<string, string>>());
+                                            lnew.Add(System.IO.Path.Combine(idir, key), new List<Dictionary<string, string>>());
 
                                         }
-                                        lnew[idir + "/" + key].Add(listing);
+                                        lnew[System.IO.Path.Combine(idir, key)].Add(listing);
                                         Log("listing inserted:" + listingid + "<br/>");
                                     }
                                     key = "all_" + active;
@@ -518,7 +518,7 @@ COMMIT ;";
 
                         conn.Close();
 
-                        var sfilename = AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt";
+                        var sfilename = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncstate.txt");
 
                         System.IO.File.WriteAllText(sfilename, since + "\r\n" + syncset.ToString() + "\r\n\r\n" + ssmd + "\r\n\r\nRowcount:" + cnt);
 

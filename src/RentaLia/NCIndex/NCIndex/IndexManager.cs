@@ -30,9 +30,9 @@ namespace NCIndex {
         #region staticz, etc.
         static object syncRoot = new Object();
 
-        public static string INDEX_DIRlistings = @"C:\HostingSpaces\admin\dev.listings.example\wwwroot\console\index_active_full\";
-        static DirectoryInfo INDEX_DIRagents = new DirectoryInfo(@"c:\NC\search\AjaxIndex\agents");
-        static DirectoryInfo INDEX_DIRoffices = new DirectoryInfo(@"c:\NC\search\AjaxIndex\offices_1");
+        public static string INDEX_DIRlistings = Properties.Settings.Default.INDEX_DIR;
+        static DirectoryInfo INDEX_DIRagents = new DirectoryInfo(Properties.Settings.Default.INDEX_DIRagents);
+        static DirectoryInfo INDEX_DIRoffices = new DirectoryInfo(Properties.Settings.Default.INDEX_DIRoffices);
 
         static Dictionary<string, string> PropertyTypes = new Dictionary<string, string>();
 
@@ -208,7 +208,7 @@ namespace NCIndex {
                 b.Security.Mode = System.ServiceModel.SecurityMode.None;
                 b.ReceiveTimeout = new TimeSpan(1, 0, 0, 0);
                 b.SendTimeout = new TimeSpan(1, 0, 0, 0);
-                b.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
+                if (b.ReliableSession != null) b.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
                 b.MaxReceivedMessageSize = int.MaxValue;
                 b.ReaderQuotas = new XmlDictionaryReaderQuotas {
                     MaxStringContentLength = int.MaxValue,
@@ -242,7 +242,7 @@ namespace NCIndex {
                 lock (syncRoot) {
                     if (!binit) {
                         binit = true;
-                        XmlReader textReader1 = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + "\\region.xml");
+                        XmlReader textReader1 = XmlReader.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "region.xml"));
                         textReader1.MoveToContent();
                         while (textReader1.Read())
                         {
@@ -363,7 +363,7 @@ namespace NCIndex {
                                 }
                             }
                         }
-                        XmlReader textReader99 = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + "\\region_zip.xml");
+                        XmlReader textReader99 = XmlReader.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "region_zip.xml"));
                         while (textReader99.Read())
                         {
                             if (textReader99.Name == "row") {
@@ -410,7 +410,7 @@ namespace NCIndex {
                             lforcedincludes.Add(t, "");
                             lforcedincludes.Add(t + "s", "");
                         }
-                        string[] lflines = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\reterms.txt");
+                        string[] lflines = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reterms.txt"));
                         foreach (string term in lflines) {
                             string t = term;
                             if (!String.IsNullOrEmpty(t)) {
@@ -422,7 +422,7 @@ namespace NCIndex {
                                 }
                             }
                         }
-                        lflines = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\retermsdescs.txt");
+                        lflines = System.IO.File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "retermsdescs.txt"));
                         string all = "";
                         foreach (string s in lflines) {
                             if (!all.Contains(":\t") || !s.Contains(":\t")) {
@@ -548,13 +548,13 @@ namespace NCIndex {
                     if (state_id != "0") {
 
                         if (l != "1") {
-                            reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + state_abb + "_inactive")));
+                            reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(Path.Combine(INDEX_DIRlistings, state_abb + "_inactive"))));
                         } else {
-                            reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + state_abb + "_active")));
+                            reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(Path.Combine(INDEX_DIRlistings, state_abb + "_active"))));
                         }
 
                     } else {
-                        reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(INDEX_DIRlistings + "all_active")));
+                        reader = DirectoryReader.Open(FSDirectory.Open(new DirectoryInfo(Path.Combine(INDEX_DIRlistings, "all_active"))));
                     }
                     break;
             }
