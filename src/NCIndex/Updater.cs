@@ -54,7 +54,7 @@ namespace NCIndex
                         srtext = srtext + fieldvalue + " ";
                     }
 
-                    if (fieldname != "mls_id" && (fieldname.EndsWith("_id") || fieldname == "beds" || fieldname == "id" || fieldname == "baths" || fieldname == "price" || fieldname == "square_feet" || fieldname == "year_built"))
+                    if (fieldname != "mls_id" && (fieldname.EndsWith("_id") || fieldname == "beds" || fieldname == "baths" || fieldname == "price" || fieldname == "square_feet" || fieldname == "year_built"))
                     {
                         float fval = 0;
                         if (!float.TryParse(fieldvalue, out fval))
@@ -78,7 +78,7 @@ namespace NCIndex
                        
                         
                     }
-                    else if(fieldname=="active" || fieldname=="listing_type" || fieldname=="mls_id")
+                    else if(fieldname=="active" || fieldname=="listing_type" || fieldname=="mls_id" || fieldname=="id")
                     {
                         document.Add(new Field(fieldname, fieldvalue, Field.Store.YES, Field.Index.ANALYZED_NO_NORMS));
                     }
@@ -232,7 +232,7 @@ left outer join office of on of.id=l.listing_office_primary_id
 left outer join office of1 on of1.id=l.listing_office_1_id
 
 where updated>=@since 
-" + (notinids.Count > 0 ? @" and l.id not in (" + string.Join(",", notinids.Select((id, idx) => "@id" + idx)) + ")" : "") + @"
+" + (notinids.Count > 0 ? @" and not (updated=@since and l.id in (" + string.Join(",", notinids.Select((id, idx) => "@id" + idx)) + "))" : "") + @"
 order by updated limit 1000;
 COMMIT ;";
 
@@ -324,10 +324,9 @@ COMMIT ;";
 
                                 Log("key:" + key + "<br/>");
 
-                                var opok = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
-
                                 for (var iis = 0; iis < 2; iis++)
                                 {
+                                    var opok = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
                                     if (!fdirectorys.ContainsKey(key))
                                     {
                                         Log("index does not exist:" + key + "<br/>");

@@ -45,11 +45,26 @@ namespace NCIndex.Tests
 
         public static void Sql(string sql)
         {
-            using (var conn = new MySqlConnection(ConfigurationManager.AppSettings["NCMySqlConnection"]))
+            OnOwnThread(() =>
             {
-                conn.Open();
-                new MySqlCommand(sql, conn).ExecuteNonQuery();
-            }
+                using (var conn = new MySqlConnection(ConfigurationManager.AppSettings["NCMySqlConnection"]))
+                {
+                    conn.Open();
+                    new MySqlCommand(sql, conn).ExecuteNonQuery();
+                }
+            });
+        }
+
+        // Mono's WCF can leave a completed TransactionScope on a pool thread, where MySqlConnection.Open then
+        // throws; the service's Updater has a thread of its own, and so does the tests' database work.
+        static void OnOwnThread(Action action)
+        {
+            Exception error = null;
+            var thread = new System.Threading.Thread(() => { try { action(); } catch (Exception e) { error = e; } });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw error;
         }
 
         public static void Listing(int id, int active, string updated, int state, decimal price, string description = "", int city = 0, int neighborhood = 0, int type = 1, int beds = 3)
@@ -64,7 +79,7 @@ namespace NCIndex.Tests
         public static void Pass()
         {
             Updater.stop = true;
-            Updater.Update();
+            OnOwnThread(Updater.Update);
         }
 
         // The stored fields of every document in a listing folder.
