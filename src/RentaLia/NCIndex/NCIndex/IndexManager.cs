@@ -578,7 +578,7 @@ namespace NCIndex {
                     if (thiskey == "page" || thiskey == "mapstate" || thiskey == "perpage" || thiskey == "searchtype" || thiskey == "q" || thiskey == "ts" || thisval == "" || thisval.ToLower() == "any") {
                         continue;
                     }
-                    if (thiskey == "cb" || thiskey == "sort" || thiskey == "q" || thiskey == "ts" || thisval == "" || thisval.ToLower() == "any") {
+                    if (thiskey == "cb" || thiskey == "sort" || thiskey == "q" || thiskey == "ts" || thisval == "" || thisval.ToLower() == "any" || thiskey == "region_zip_id" || thiskey == "region_id" || thiskey == "region_neighborhood_id" || thiskey == "region_city_id") {
                         continue;
                     }
                     if (thiskey == "regionid") {
