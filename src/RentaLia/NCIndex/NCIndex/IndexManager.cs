@@ -494,7 +494,27 @@ namespace NCIndex {
         }
 
         public static System.Data.DataSet AddOrUpdateItem(string itemtype, string itemfields) {
-
+            // the listing's columns, as the Updater's query names them; indexed by the Updater's next pass, which drains the queue
+            var listing = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, string>>(itemfields);
+            if (new[] { "id", "abbreviated", "active" }.All(k => listing.ContainsKey(k) && !string.IsNullOrEmpty(listing[k]))) {
+                StringBuilder sm = new StringBuilder();
+                foreach (var kvp in listing) {
+                    if (!kvp.Key.Contains("_date") && !kvp.Key.Contains("updated") && !kvp.Key.Contains("created") && !kvp.Key.Contains("crawled")) {
+                        sm.Append(kvp.Value);
+                    }
+                }
+                listing["hash"] = Updater.CalculateMD5Hash(sm.ToString()) + "z";
+                string active = listing["active"] == "1" ? "active" : "inactive";
+                string other = active == "active" ? "inactive" : "active";
+                foreach (string prefix in new[] { listing["abbreviated"], "all" }) {
+                    var location = new SimpleLucene.Impl.FileSystemIndexLocation(new DirectoryInfo(Path.Combine(INDEX_DIRlistings, prefix + "_" + active)));
+                    SimpleLucene.IndexManagement.IndexQueue.Instance.Queue(new SimpleLucene.IndexManagement.EntityUpdateTask<Dictionary<string, string>>(listing, new Updater.IndexDefinition(), location));
+                    var otherdir = new DirectoryInfo(Path.Combine(INDEX_DIRlistings, prefix + "_" + other));
+                    if (otherdir.Exists) {
+                        SimpleLucene.IndexManagement.IndexQueue.Instance.Queue(new SimpleLucene.IndexManagement.EntityDeleteTask<Dictionary<string, string>>(new SimpleLucene.Impl.FileSystemIndexLocation(otherdir), "id", listing["id"]));
+                    }
+                }
+            }
             return NCKO.StatUtil.OKDataset();
         }
         internal static DataSet Search(string searchtype, string plainquery, Dictionary<string, string> Filters, string sortby, string sortorder, int page, int perpage) {
