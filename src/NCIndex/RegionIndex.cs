@@ -39,7 +39,7 @@ namespace NCIndex
 
                     }
 
-                    dic.Add(pathstring, int.Parse(curtype));
+                    if (!dic.ContainsKey(pathstring)) dic.Add(pathstring, int.Parse(curtype));
                 }
             }
 
