@@ -69,11 +69,6 @@ namespace SimpleLucene.Impl
         }
     }
 
-    public class IndexResult
-    {
-        public int Count { get; set; }
-    }
-
     public class IndexService : IIndexService
     {
         public IndexService(DirectoryIndexWriter indexWriter)
@@ -83,15 +78,16 @@ namespace SimpleLucene.Impl
 
         public DirectoryIndexWriter IndexWriter { get; private set; }
 
-        public IndexResult IndexEntities<T>(IEnumerable<T> entities, IIndexDefinition<T> definition)
+        // Adds a document for each entity; returns how many were added.
+        public int IndexEntities<T>(IEnumerable<T> entities, IIndexDefinition<T> definition)
         {
-            var result = new IndexResult();
+            int count = 0;
             foreach (var entity in entities)
             {
                 IndexWriter.Writer.AddDocument(definition.Convert(entity));
-                result.Count++;
+                count++;
             }
-            return result;
+            return count;
         }
 
         public void Dispose()
