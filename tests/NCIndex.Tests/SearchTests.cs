@@ -15,7 +15,7 @@ namespace NCIndex.Tests
         {
             Service.Reset();
             Service.Init();
-            Service.Listing(1, 1, "2026-01-01 10:00:00", 1, 250000, "pool and garden", city: 10, neighborhood: 100);
+            Service.Listing(1, 1, "2026-01-01 10:00:00", 1, 250000, "pool and garden", city: 10, neighborhood: 100, zip: 1000);
             Service.Listing(2, 1, "2026-01-01 10:00:00", 1, 900000, "garage", city: 11, type: 3);
             Service.Listing(3, 1, "2026-01-01 10:00:00", 2, 500000, "pool", city: 20);
             Service.Listing(4, 0, "2026-01-01 10:00:00", 1, 300000, "pool");

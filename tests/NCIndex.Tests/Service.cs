@@ -67,12 +67,12 @@ namespace NCIndex.Tests
                 throw error;
         }
 
-        public static void Listing(int id, int active, string updated, int state, decimal price, string description = "", int city = 0, int neighborhood = 0, int type = 1, int beds = 3)
+        public static void Listing(int id, int active, string updated, int state, decimal price, string description = "", int city = 0, int neighborhood = 0, int zip = 0, int type = 1, int beds = 3)
         {
             Sql(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "INSERT INTO listing (id, active, updated, region_state_id, region_city_id, region_neighborhood_id, region_zip_id, listing_type_id, mls_id, address, price, beds, description) " +
                 "VALUES ({0}, {1}, '{2}', {3}, {4}, {5}, {6}, {7}, 'MLS{0}', '{0} Main Street', {8}, {9}, '{10}')",
-                id, active, updated, state, city, neighborhood, neighborhood == 100 ? 1000 : 0, type, price, beds, description));
+                id, active, updated, state, city, neighborhood, zip, type, price, beds, description));
         }
 
         // One pass of the Updater.
