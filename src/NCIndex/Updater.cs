@@ -154,12 +154,15 @@ namespace NCIndex
 
                     do
                     {
+                        MySql.Data.MySqlClient.MySqlConnection conn = null;
+                        var addedIndexServices = new HashSet<SimpleLucene.IIndexService>();
+                        DateTime passsince = since;
+                        string passsyncset = syncset.ToString();
                         try
                         {
                             DateTime start = DateTime.Now;
 
                             string connStr = System.Configuration.ConfigurationManager.AppSettings["NCMySqlConnection"];
-                            MySql.Data.MySqlClient.MySqlConnection conn = null;
 
                             conn = new MySql.Data.MySqlClient.MySqlConnection(connStr);
                             conn.Open();
@@ -318,14 +321,14 @@ COMMIT ;";
                                 listing.Add("hash", md5k);
 
                                 var key = state + "_" + active;
-                                var notnewinserted = false;
-                                var notexisting = false;
-                                var notoposit = false;
 
                                 Log("key:" + key + "<br/>");
 
                                 for (var iis = 0; iis < 2; iis++)
                                 {
+                                    var notnewinserted = false;
+                                    var notexisting = false;
+                                    var notoposit = false;
                                     var opok = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
                                     if (!fdirectorys.ContainsKey(key))
                                     {
@@ -480,8 +483,6 @@ COMMIT ;";
                         ssmd += "added listings ms:" + DateTime.Now.Subtract(start).TotalMilliseconds + "\r\n";
                         start = DateTime.Now;
 
-                        var addedIndexServices = new HashSet<SimpleLucene.IIndexService>();
-
                         SimpleLucene.IndexManagement.IIndexTask itask;
 
                         while (SimpleLucene.IndexManagement.IndexQueue.Instance.TryDequeue(out itask))
@@ -535,6 +536,16 @@ COMMIT ;";
                     catch (Exception e)
                     {
                         NCKO.StatUtil.HandleException(e);
+                        if (conn != null)
+                            conn.Close();
+                        foreach (var srv in addedIndexServices)
+                        {
+                            srv.Dispose();
+                        }
+                        // the rows of the failed pass are read again
+                        since = passsince;
+                        syncset.Clear().Append(passsyncset);
+                        System.Threading.Thread.Sleep(5000);
                     }
 
 

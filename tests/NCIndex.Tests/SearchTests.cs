@@ -62,6 +62,7 @@ namespace NCIndex.Tests
 
             Assert.Equal(new[] { "1", "3" }, Ids(answer).OrderBy(id => id));
             Assert.Equal("2", answer.Tables["meta"].Rows[0]["totalHits"]);
+            Assert.DoesNotContain(IndexManager.INDEX_DIRlistings, File.ReadAllText("/proc/self/maps"));   // the search's reader is closed
         }
 
         [Fact]

@@ -45,14 +45,21 @@ namespace NCIndex.Tests
 
         public static void Sql(string sql)
         {
+            Scalar(sql);
+        }
+
+        public static string Scalar(string sql)
+        {
+            object value = null;
             OnOwnThread(() =>
             {
                 using (var conn = new MySqlConnection(ConfigurationManager.AppSettings["NCMySqlConnection"]))
                 {
                     conn.Open();
-                    new MySqlCommand(sql, conn).ExecuteNonQuery();
+                    value = new MySqlCommand(sql, conn).ExecuteScalar();
                 }
             });
+            return Convert.ToString(value);
         }
 
         // Mono's WCF can leave a completed TransactionScope on a pool thread, where MySqlConnection.Open then

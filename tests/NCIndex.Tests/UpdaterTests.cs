@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Lucene.Net.Index;
 using Xunit;
 
 namespace NCIndex.Tests
@@ -71,6 +72,53 @@ namespace NCIndex.Tests
             Assert.Empty(Ids("all_active"));
             Assert.Equal(new[] { "1" }, Ids("CA_inactive"));
             Assert.Equal(new[] { "1" }, Ids("all_inactive"));
+        }
+
+        [Fact]
+        public void ListingMissingFromTheAllFolderIsAddedThere()
+        {
+            Service.Reset();
+            Service.Listing(1, 1, "2026-01-01 10:00:00", 1, 250000);
+            Service.Pass();
+
+            Directory.Delete(Path.Combine(IndexManager.INDEX_DIRlistings, "all_active"), true);
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncstate.txt"));
+            Service.Pass();
+
+            Assert.Equal(new[] { "1" }, Ids("CA_active"));
+            Assert.Equal(new[] { "1" }, Ids("all_active"));
+        }
+
+        [Fact]
+        public void FailedPassReleasesWhatItOpenedAndIsRetriedLater()
+        {
+            Service.Reset();
+            Service.Listing(1, 1, "2026-01-01 10:00:00", 1, 250000);
+            Service.Pass();
+            Service.Sql("UPDATE listing SET price = 260000, updated = '2026-01-02 10:00:00' WHERE id = 1");
+            var syncstate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncstate.txt");
+            File.Delete(syncstate);
+
+            // all_active is locked: the pass updates CA_active, then fails on all_active
+            var config = new IndexWriterConfig(Lucene.Net.Util.LuceneVersion.LUCENE_48, new Lucene.Net.Analysis.Standard.StandardAnalyzer(Lucene.Net.Util.LuceneVersion.LUCENE_48));
+            var locker = new IndexWriter(Lucene.Net.Store.FSDirectory.Open(Path.Combine(IndexManager.INDEX_DIRlistings, "all_active")), config);
+            Updater.stop = false;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var updater = new System.Threading.Thread(Updater.Update);
+            updater.Start();
+            System.Threading.Thread.Sleep(2000);
+            locker.Dispose();
+            while (!File.Exists(syncstate) && clock.Elapsed.TotalSeconds < 30)
+                System.Threading.Thread.Sleep(100);
+            var waited = clock.Elapsed.TotalSeconds;
+            Updater.stop = true;
+            updater.Join();
+
+            Assert.True(waited > 5, "retried after " + waited + " s");
+            Assert.Equal(260000f, Price("CA_active", "1"));
+            Assert.Equal(260000f, Price("all_active", "1"));
+            MySql.Data.MySqlClient.MySqlConnection.ClearAllPools();
+            Assert.Equal("1", Service.Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'ncindex'"));
         }
 
         [Fact]

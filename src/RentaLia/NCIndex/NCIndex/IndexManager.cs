@@ -580,7 +580,7 @@ namespace NCIndex {
             }
             if (reader == null) {
                 return null;
-            } else {
+            } else using (reader) {
                 IndexSearcher searcher = new IndexSearcher(reader);
                 searcher.Similarity = new Similarity();
 
