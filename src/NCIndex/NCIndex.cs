@@ -34,8 +34,8 @@ namespace NCIndex
                             var filters = new Dictionary<string, string>();
                             var page = 1;
                             var pagesize = 25;
-                            string sorting = "";
-                            string groupby = "";
+                            string sortby = "";
+                            string sortorder = "";
 
                             if (param.Tables.Count > 1)
                             {
@@ -51,12 +51,12 @@ namespace NCIndex
                                     page = int.Parse(param.Tables[2].Rows[0][0].ToString());
                                     pagesize = int.Parse(param.Tables[2].Rows[0][1].ToString());
 
-                                    sorting = param.Tables[2].Rows[0][2].ToString();
-                                    groupby = param.Tables[2].Rows[0][3].ToString();
+                                    sortby = param.Tables[2].Rows[0][2].ToString();
+                                    sortorder = param.Tables[2].Rows[0][3].ToString();
                                 }
                             }
 
-                            return IndexManager.Search(param.Tables[0].Rows[0][0].ToString(), param.Tables[0].Rows[0][1].ToString(), filters, sorting, groupby, page, pagesize);
+                            return IndexManager.Search(param.Tables[0].Rows[0][0].ToString(), param.Tables[0].Rows[0][1].ToString(), filters, sortby, sortorder, page, pagesize);
 
                         }
 
