@@ -326,10 +326,10 @@ COMMIT ;";
 
                                 for (var iis = 0; iis < 2; iis++)
                                 {
-                                    var notnewinserted = false;
-                                    var notexisting = false;
-                                    var notoposit = false;
-                                    var opok = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
+                                    var found = false;
+                                    var unchanged = false;
+                                    var changed = false;
+                                    var oppositekey = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
                                     if (!fdirectorys.ContainsKey(key))
                                     {
                                         Log("index does not exist:" + key + "<br/>");
@@ -366,9 +366,9 @@ COMMIT ;";
 
                                             var sres = test_searcher.SearchIndex(search_query);
                                             var PreviousResults = sres.Results;
-                                            notnewinserted = PreviousResults.Count() > 0;
+                                            found = PreviousResults.Count() > 0;
 
-                                            if (notnewinserted)
+                                            if (found)
                                             {
                                                 oldhash = PreviousResults.First().GetValues("hash").First();
                                             }
@@ -377,18 +377,18 @@ COMMIT ;";
 
 
 
-                                        Log("Found:" + notnewinserted + " <br/>");
-                                        if (notnewinserted)
+                                        Log("Found:" + found + " <br/>");
+                                        if (found)
                                         {
                                             if (oldhash == md5k)
                                             {
-                                                notexisting = true;
+                                                unchanged = true;
                                                 Log("listing unchanged:" + listingid + "<br/>");
 
                                             }
                                             else
                                             {
-                                                notoposit = true;
+                                                changed = true;
                                                 Log("listing changed:" + listingid + "<br/>");
 
 
@@ -407,11 +407,11 @@ COMMIT ;";
                                         }
 
                                     }
-                                    if (fdirectorys.ContainsKey(opok))
+                                    if (fdirectorys.ContainsKey(oppositekey))
                                     {
                                         Log("oposit index exists:" + key + "<br/>");
 
-                                        var search_dir = new SimpleLucene.Impl.DirectoryIndexSearcher(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, opok)), true);
+                                        var search_dir = new SimpleLucene.Impl.DirectoryIndexSearcher(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, oppositekey)), true);
 
                                         using (var test_searcher = new SimpleLucene.Impl.SearchService(search_dir))
                                         {
@@ -420,16 +420,16 @@ COMMIT ;";
                                             var sres = test_searcher.SearchIndex(search_query);
 
                                             var PreviousResults = sres.Results;
-                                            notnewinserted = PreviousResults.Count() > 0;
+                                            found = PreviousResults.Count() > 0;
                                         }
 
 
-                                        Log("Found:" + notnewinserted + " <br/>");
-                                        if (notnewinserted)
+                                        Log("Found:" + found + " <br/>");
+                                        if (found)
                                         {
                                             Log("listing exists in the oposit status:" + listingid + "<br/>");
                                             var item = new SimpleLucene.IndexManagement.EntityDeleteTask<Dictionary<string, string>>(
-                                                   new SimpleLucene.Impl.FileSystemIndexLocation(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, opok)))
+                                                   new SimpleLucene.Impl.FileSystemIndexLocation(new System.IO.DirectoryInfo(System.IO.Path.Combine(idir, oppositekey)))
                                                    ,"id", listingid);
 
                                             ProcessEntity_Queue_Add(item);
@@ -439,7 +439,7 @@ COMMIT ;";
                                         }
 
                                     }
-                                    if (!notexisting && !notoposit)
+                                    if (!unchanged && !changed)
                                     {
                                         if (!lnew.ContainsKey(System.IO.Path.Combine(idir, key)))
                                         {
