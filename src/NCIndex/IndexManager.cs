@@ -27,7 +27,7 @@ namespace NCIndex {
 
 
 
-        #region staticz, etc.
+        #region statics, etc.
         static object syncRoot = new Object();
 
         public static string INDEX_DIRlistings = Properties.Settings.Default.INDEX_DIR;
@@ -49,7 +49,7 @@ namespace NCIndex {
 
 
 
-        static string[] saf = new string[] { 
+        static string[] forcedincludeterms = new string[] { 
             "model available",
             "golf course",
             "models open",
@@ -125,7 +125,7 @@ namespace NCIndex {
             
         };
 
-        static string[] sas = new string[] { 
+        static string[] allowedsingleterms = new string[] { 
             "cul-de-sac",
             "exercise",
             "media",
@@ -252,7 +252,7 @@ namespace NCIndex {
                                 string state_id = "";
                                 string city_id = "";
                                 string abb = "";
-                                string lisfcnt = "";
+                                string listing_count = "";
                                 string region_type = "";
                                 string parent_region = "";
 
@@ -297,8 +297,8 @@ namespace NCIndex {
                                             break;
                                         case "listing_count":
                                             textReader1.Read();
-                                            if (lisfcnt == "") {
-                                                lisfcnt = textReader1.Value;
+                                            if (listing_count == "") {
+                                                listing_count = textReader1.Value;
                                             }
 
                                             break;
@@ -352,7 +352,7 @@ namespace NCIndex {
                                             reg_map_at_word.RegionIDmeta[id].Add("type", region_type);
                                             reg_map_at_word.RegionIDmeta[id].Add("parent", parent_region);
                                             reg_map_at_word.RegionIDmeta[id].Add("parentStateID", state_id);
-                                            reg_map_at_word.RegionIDmeta[id].Add("size", lisfcnt);
+                                            reg_map_at_word.RegionIDmeta[id].Add("size", listing_count);
 
                                             if (!string.IsNullOrEmpty(abb) && region_type == "3") {
                                                 RegionAbb.Add(abb, id);
@@ -363,28 +363,28 @@ namespace NCIndex {
                                 }
                             }
                         }
-                        XmlReader textReader99 = XmlReader.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "region_zip.xml"));
-                        while (textReader99.Read())
+                        XmlReader zipReader = XmlReader.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "region_zip.xml"));
+                        while (zipReader.Read())
                         {
-                            if (textReader99.Name == "row") {
+                            if (zipReader.Name == "row") {
                                 string z = "";
                                 string id = "";
 
-                                while (textReader99.Read()) {
-                                    if (textReader99.Name == "row") {
+                                while (zipReader.Read()) {
+                                    if (zipReader.Name == "row") {
                                         break;
                                     }
-                                    switch (textReader99.Name) {
+                                    switch (zipReader.Name) {
                                         case "id":
-                                            textReader99.Read();
+                                            zipReader.Read();
                                             if (id == "") {
-                                                id = textReader99.Value;
+                                                id = zipReader.Value;
                                             }
                                             break;
                                         case "zip":
-                                            textReader99.Read();
+                                            zipReader.Read();
                                             if (z == "") {
-                                                z = textReader99.Value;
+                                                z = zipReader.Value;
                                             }
                                             break;
                                     }
@@ -405,7 +405,7 @@ namespace NCIndex {
                         lineenders.AddRange(new string[] { "an", "a", ".", "with", "across", "and", "&", "luxury", "will" });
                         string[] l = new string[] { "house", "lock", "split", "roof", "ceilings", "maker", "de", "price", "area", "court", "location", "amp", "home", "yard", "family", "value", "paint", "level", "double", "access", "ceiling", "starter", "time", "co", "range", "estate", "square", "usage", "lights", "options", "security", "condition", "flat", "use", "it", "story", "offer", "level" };
                         forcedincludesNoDesc.AddRange(l);
-                        foreach (string term in saf) {
+                        foreach (string term in forcedincludeterms) {
                             string t = term;
                             lforcedincludes.Add(t, "");
                             lforcedincludes.Add(t + "s", "");
@@ -460,9 +460,9 @@ namespace NCIndex {
                         }
                         lforcedincludes.Clear();
 
-                        allowdsingle.AddRange(sas);
+                        allowdsingle.AddRange(allowedsingleterms);
                         stringnums.AddRange(new string[] { "sun", "mon", "thu", "thr", "wen", "fri", "sat", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten", "jan", "feb", "mar", "apr", "may", "jun", "jul", "aug", "sep", "oct", "nov", "dec", "january", "february", "march", "april", "june", "july", "august", "september", "october", "november", "december" });
-                        foreach (string s in sas) {
+                        foreach (string s in allowedsingleterms) {
                             allowdsingle.Add(s + "s");
                         }
                     }
