@@ -646,11 +646,11 @@ namespace NCIndex {
                         continue;
                     }
                     if (thiskey.StartsWith("from_") || thiskey.StartsWith("to_")) {
-                        string intaskey = thiskey.Substring(thiskey.IndexOf('_') + 1);
-                        if (!done.Contains(intaskey)) {
-                            done.Add(intaskey);
-                            string from = (Filters.ContainsKey("from_" + intaskey) ? Filters["from_" + intaskey] : "0");
-                            string to = (Filters.ContainsKey("to_" + intaskey) ? Filters["to_" + intaskey] : "9999999999999");
+                        string rangekey = thiskey.Substring(thiskey.IndexOf('_') + 1);
+                        if (!done.Contains(rangekey)) {
+                            done.Add(rangekey);
+                            string from = (Filters.ContainsKey("from_" + rangekey) ? Filters["from_" + rangekey] : "0");
+                            string to = (Filters.ContainsKey("to_" + rangekey) ? Filters["to_" + rangekey] : "9999999999999");
                             if ((!string.IsNullOrEmpty(from) && from.ToLower() != "any") || (!string.IsNullOrEmpty(to) && to.ToLower() != "any")) {
                                 if (string.IsNullOrEmpty(from) || from.ToLower() == "any") {
                                     from = "0";
@@ -665,8 +665,8 @@ namespace NCIndex {
                                 if (!float.TryParse(to, out t)) {
                                     t = (float)1E+13;
                                 }
-                                debug += "<br/>" + intaskey + ":{" + from + " TO " + to + "} (must range)";
-                                var q = Lucene.Net.Search.NumericRangeQuery.NewSingleRange(intaskey, f, t, true, true);
+                                debug += "<br/>" + rangekey + ":{" + from + " TO " + to + "} (must range)";
+                                var q = Lucene.Net.Search.NumericRangeQuery.NewSingleRange(rangekey, f, t, true, true);
                                 finalQuery.Add(q, Occur.MUST);
                             }
                         }
@@ -707,11 +707,11 @@ namespace NCIndex {
 
                 ScoreDoc[] docs = topscorecol.GetTopDocs().ScoreDocs;
                 var cntr = topscorecol.TotalHits;
-                int from2 = (page - 1) * perpage;
-                if (!(from2 < docs.Length)) {
-                    from2 = Math.Max(docs.Length - perpage, 0);
+                int fromhits = (page - 1) * perpage;
+                if (!(fromhits < docs.Length)) {
+                    fromhits = Math.Max(docs.Length - perpage, 0);
                 }
-                var to2 = from2 + perpage;
+                var tohits = fromhits + perpage;
                 DataTable dtres = new DataTable();
                 dtres.TableName = "results";
                 datset.Tables.Add(dtres);
@@ -728,7 +728,7 @@ namespace NCIndex {
                 dtmeta.Columns.Add("tohits");
 
                 int i;
-                for (i = from2; i < docs.Length && i < from2 + perpage; i++) {
+                for (i = fromhits; i < docs.Length && i < fromhits + perpage; i++) {
                     DataRow row = dtres.NewRow();
 
                     dtres.Rows.Add(row);
@@ -742,7 +742,7 @@ namespace NCIndex {
                     for (int j = 0; j < doc.Fields.Count; j++) {
                         IIndexableField f = lstFields[j];
 
-                        if (i < to2) {
+                        if (i < tohits) {
                             sbfields.Append("\"");
                             sbfields.Append(f.Name);
                             sbfields.Append("\":\"");
@@ -764,7 +764,7 @@ namespace NCIndex {
                     row["fields"] = sbfields.ToString();
                 }
 
-                dtmeta.Rows.Add(cntr.ToString(), debug, from2.ToString(), to2.ToString());
+                dtmeta.Rows.Add(cntr.ToString(), debug, fromhits.ToString(), tohits.ToString());
                 return datset;
             }
 
@@ -1160,14 +1160,14 @@ namespace NCIndex {
                 }
 
             }
-            Dictionary<String, int> results3 = new Dictionary<string, int>();
+            Dictionary<String, int> results = new Dictionary<string, int>();
             foreach (KeyValuePair<String, int> pair in tempresults) {
-                if (pair.Key.Replace(" ", "").Replace("[", "").Replace("]", "").Replace(".", "").Trim().Length > 2 && !results3.ContainsKey(pair.Key)) {
-                    results3.Add(pair.Key, pair.Value);
+                if (pair.Key.Replace(" ", "").Replace("[", "").Replace("]", "").Replace(".", "").Trim().Length > 2 && !results.ContainsKey(pair.Key)) {
+                    results.Add(pair.Key, pair.Value);
                 }
             }
 
-            return results3;
+            return results;
         }
 
         #endregion
