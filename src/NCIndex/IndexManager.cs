@@ -405,14 +405,12 @@ namespace NCIndex {
                         lineenders.AddRange(new string[] { "an", "a", ".", "with", "across", "and", "&", "luxury", "will" });
                         string[] l = new string[] { "house", "lock", "split", "roof", "ceilings", "maker", "de", "price", "area", "court", "location", "amp", "home", "yard", "family", "value", "paint", "level", "double", "access", "ceiling", "starter", "time", "co", "range", "estate", "square", "usage", "lights", "options", "security", "condition", "flat", "use", "it", "story", "offer", "level" };
                         forcedincludesNoDesc.AddRange(l);
-                        foreach (string term in forcedincludeterms) {
-                            string t = term;
+                        foreach (string t in forcedincludeterms) {
                             lforcedincludes.Add(t, "");
                             lforcedincludes.Add(t + "s", "");
                         }
                         string[] lflines = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reterms.txt"));
-                        foreach (string term in lflines) {
-                            string t = term;
+                        foreach (string t in lflines) {
                             if (!String.IsNullOrEmpty(t)) {
                                 if (!lforcedincludes.ContainsKey(t.ToLower())) {
                                     lforcedincludes.Add(t.ToLower(), "");

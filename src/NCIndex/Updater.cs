@@ -138,9 +138,8 @@ namespace NCIndex
                             System.IO.Directory.CreateDirectory(idir);
 
                         var directofdirects = System.IO.Directory.GetDirectories(idir);
-                        foreach (var dd in directofdirects)
+                        foreach (var somedir in directofdirects)
                         {
-                            var somedir = dd;
                             var si = new System.IO.DirectoryInfo(somedir);
                             var d = Lucene.Net.Store.FSDirectory.Open(si);
                             var name = System.IO.Path.GetFileName(somedir);
@@ -469,7 +468,7 @@ COMMIT ;";
                                 {
                                     using (var service = new SimpleLucene.Impl.IndexService(ldirlistings))
                                     {
-                                        var result = service.IndexEntities(ldir.Value, new IndexDefinition());
+                                        service.IndexEntities(ldir.Value, new IndexDefinition());
                                     }
                                     retry = true;
                                 }
